@@ -261,6 +261,7 @@ public partial class App : Application
         // dropped and names are compared without case.
         Settings.ExcludedApps = string.Join(", ", Settings.ExcludedApps.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Append(name).Distinct(StringComparer.OrdinalIgnoreCase));
         try { Store.SaveSettings(Settings); } catch { }
+        ((MainWindow)MainWindow).ExcludedApps.Text = Settings.ExcludedApps;
         tray?.ShowBalloonTip(2500, "轻语", "已关闭 " + name + " 的语音触发，可在设置中调整。", ToolTipIcon.Info);
     }
     void ToggleMain()

@@ -36,7 +36,7 @@ public sealed class AudioCapture : IAudioCapture
                 // The level is the peak of the block's samples, scaled to 0..1; for example a
                 // sample of -16384 gives 0.5.
                 for (int i = 0; i + 1 < copy.Length; i += 2)
-                    level = Math.Max(level, Math.Abs(BitConverter.ToInt16(copy, i)) / 32768.0);
+                    level = Math.Max(level, Math.Abs((int)BitConverter.ToInt16(copy, i)) / 32768.0);
                 Chunk?.Invoke(copy);
                 Level?.Invoke(level);
             }

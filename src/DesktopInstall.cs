@@ -52,10 +52,10 @@ public static class DesktopInstall
                     var temp = exe + "." + Guid.NewGuid().ToString("N") + ".tmp";
                     try {
                         File.Copy(source, temp);
-                        using var a = File.OpenRead(source); using var b = File.OpenRead(temp);
                         // The copy is compared with the source by SHA-256 before it replaces
-                        // anything.
-                        if (!SHA256.HashData(a).SequenceEqual(SHA256.HashData(b))) throw new IOException("程序复制校验失败。");
+                        // anything; both streams are closed before the move.
+                        using (var a = File.OpenRead(source)) using (var b = File.OpenRead(temp))
+                            if (!SHA256.HashData(a).SequenceEqual(SHA256.HashData(b))) throw new IOException("程序复制校验失败。");
                         File.Move(temp, exe);
                     } finally { if (File.Exists(temp)) File.Delete(temp); }
                 }

@@ -122,7 +122,7 @@ public static class GukoAccount
                     begin_time = Num(s, "begin_time"),
                     end_time = Num(s, "end_time"),
                     text,
-                    heartbeat = true, // 文本已被服务器闸过不计费，见 GukoTaskLookup.Sentences
+                    sentence_end = true,
                 }));
             }
 

@@ -209,12 +209,12 @@ public sealed class GukoConnectionPool
     {
         lock (sync)
         {
+            warmFailures = 0;
             // With nothing cached and nothing warming there is no socket to replace, so the
-            // refresh is skipped.
+            // refresh is skipped; the reset count lets the next Touch warm again.
             if (idle is null && !warming) return;
             generation++;
             DropIdle();
-            warmFailures = 0;
         }
         GukoDiagnostics.Write("warm connection refresh: " + reason);
         EnsureWarm();

@@ -377,7 +377,7 @@ public partial class MainWindow : Window
                 return;
             }
 
-            await DesktopInstall.EnsureAsync(force: true);
+            await DesktopInstall.EnsureAsync(repair: true);
             SettingsStatus.Text = "已创建桌面和开始菜单的轻语快捷方式，下载文件移动后仍可打开。";
         }
         catch

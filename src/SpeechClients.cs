@@ -60,6 +60,11 @@ public static class Recognizers
         {
             await Task.WhenAll([producer, recognition]);
         }
+        catch when (recognition.IsCompletedSuccessfully && producer.IsCanceled && !token.IsCancellationRequested)
+        {
+            // Recognition finished first (the platform stops at its quota) and stopped the
+            // producer: that is no failure.
+        }
         catch
         {
             linked.Cancel();
