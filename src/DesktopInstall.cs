@@ -53,7 +53,7 @@ public static class DesktopInstall
                     try {
                         File.Copy(source, temp);
                         // The copy is compared with the source by SHA-256 before it replaces
-                        // anything; both streams are closed before the move.
+                        // anything.
                         using (var a = File.OpenRead(source)) using (var b = File.OpenRead(temp))
                             if (!SHA256.HashData(a).SequenceEqual(SHA256.HashData(b))) throw new IOException("程序复制校验失败。");
                         File.Move(temp, exe);
