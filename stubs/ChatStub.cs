@@ -15,9 +15,11 @@ public static class ChatStub
         return Results.Json(new { choices = new[] { new { message = new { role = "assistant", content = Polish(user) } } } });
     });
 
+    public static string WithoutFillers(string text) => string.Concat(text.Where(c => c is not ('嗯' or '呃' or '啊')));
+
     public static string Polish(string text)
     {
-        var kept = string.Concat(text.Where(c => c is not ('嗯' or '呃' or '啊'))).Trim();
+        var kept = WithoutFillers(text).Trim();
         return kept.Length == 0 || "。！？.!?".Contains(kept[^1]) ? kept : kept + "。";
     }
 }

@@ -7,7 +7,7 @@ using System.Text.Json;
 
 namespace WelneZo.Stubs;
 
-public sealed class GukoTaskRecord(string key, string taskId, int maxSeconds)
+public sealed class GukoTaskRecord(string key, string taskId, int maxSeconds, bool disfluencyRemoval)
 {
     public string Key { get; } = key;
     public string TaskId { get; } = taskId;
@@ -17,6 +17,9 @@ public sealed class GukoTaskRecord(string key, string taskId, int maxSeconds)
     public string Status { get; set; } = "running";
     public double BilledSeconds { get; set; }
     public long ChargedMicros { get; set; }
+
+    /// <summary>What the gateway reports of a sentence: without fillers when the client asked.</summary>
+    public string Text(Sentence s) => disfluencyRemoval ? ChatStub.WithoutFillers(s.Text) : s.Text;
 }
 
 public sealed class GukoGateway
@@ -28,9 +31,9 @@ public sealed class GukoGateway
     public long Balance(string key) => wallets.GetValueOrDefault(key);
     public void Credit(string key, long micros) => wallets.AddOrUpdate(key, micros, (_, held) => held + micros);
 
-    public GukoTaskRecord Open(string key, string taskId, int maxSeconds)
+    public GukoTaskRecord Open(string key, string taskId, int maxSeconds, bool disfluencyRemoval)
     {
-        var task = new GukoTaskRecord(key, taskId, maxSeconds);
+        var task = new GukoTaskRecord(key, taskId, maxSeconds, disfluencyRemoval);
         tasks[task.RequestId] = task;
         return task;
     }
@@ -76,8 +79,11 @@ public static class GukoStub
                     switch (header.GetProperty("action").GetString())
                     {
                         case "run-task":
-                            task = gateway.Open(key, header.GetProperty("task_id").GetString() ?? "", maxSeconds);
-                            var model = message.RootElement.GetProperty("payload").GetProperty("model").GetString();
+                            var payload = message.RootElement.GetProperty("payload");
+                            var removal = payload.TryGetProperty("parameters", out var parameters)
+                                && parameters.TryGetProperty("disfluency_removal_enabled", out var enabled) && enabled.ValueKind == JsonValueKind.True;
+                            task = gateway.Open(key, header.GetProperty("task_id").GetString() ?? "", maxSeconds, removal);
+                            var model = payload.GetProperty("model").GetString();
                             await PlatformStub.Send(socket, new { header = new { @event = "task-started", task_id = task.TaskId, attributes = new { guko = new { request_id = task.RequestId, max_seconds = maxSeconds, model } } } });
                             break;
                         case "finish-task" when task is { Status: "running" }:
@@ -107,7 +113,7 @@ public static class GukoStub
                     billed_seconds = task.BilledSeconds,
                     charged_micros = task.ChargedMicros,
                     sentences = task.Ear.Sentences.Where(s => s.Final)
-                        .Select(s => new { sentence_id = s.Id, begin_time = s.Begin, end_time = s.End, text = s.Text })
+                        .Select(s => new { sentence_id = s.Id, begin_time = s.Begin, end_time = s.End, text = task.Text(s) })
                 });
         });
         app.MapGet("/api/v1/account/summary", (HttpContext context) =>
@@ -164,6 +170,6 @@ public static class GukoStub
     private static object Result(GukoTaskRecord task, Sentence s) => new
     {
         header = new { @event = "result-generated", task_id = task.TaskId },
-        payload = new { output = new { sentence = new { sentence_id = s.Id, begin_time = s.Begin, end_time = s.End, text = s.Text, sentence_end = s.Final } } }
+        payload = new { output = new { sentence = new { sentence_id = s.Id, begin_time = s.Begin, end_time = s.End, text = task.Text(s), sentence_end = s.Final } } }
     };
 }

@@ -21,10 +21,10 @@ public sealed class DictationTests(StubFixture stubs)
         return new Settings { Provider = "platform", PlatformEndpoint = stubs.Http, PlatformToken = body.RootElement.GetProperty("token").GetString()! };
     }
 
-    private Settings Guko(string key = Key, string query = "")
+    private Settings Guko(string key = Key, string query = "", bool disfluencyRemoval = false)
     {
         stubs.App.Services.GetRequiredService<GukoGateway>().Credit(Key, 1_000_000);
-        return new Settings { GukoEnabled = true, GukoKey = key, GukoEndpoint = stubs.Ws + "/api/v1/audio/realtime" + query };
+        return new Settings { GukoEnabled = true, GukoKey = key, GukoEndpoint = stubs.Ws + "/api/v1/audio/realtime" + query, GukoDisfluencyRemoval = disfluencyRemoval };
     }
 
     [Fact]
@@ -52,8 +52,13 @@ public sealed class DictationTests(StubFixture stubs)
     public async Task GukoDictation()
     {
         var recognizer = (GukoRealtimeRecognizer)Recognizers.Create(Guko());
-        await recognizer.RunAsync(Speech.Channel("今天开会...明天出差...", 100), _ => { }, default);
-        Assert.Equal("今天开会明天出差", recognizer.FinalText);
+        await recognizer.RunAsync(Speech.Channel("嗯今天开会...明天出差...", 100), _ => { }, default);
+        Assert.Equal("嗯今天开会明天出差", recognizer.FinalText);
+
+        // 去除口头语: the gateway leaves out the fillers.
+        var fluent = (GukoRealtimeRecognizer)Recognizers.Create(Guko(disfluencyRemoval: true));
+        await fluent.RunAsync(Speech.Channel("嗯我们开会...呃明天出差...", 100), _ => { }, default);
+        Assert.Equal("我们开会明天出差", fluent.FinalText);
 
         // Tasks of at most two seconds: five seconds of speech run on several.
         const string said = "春眠不觉晓处处闻啼鸟夜来风雨声花落知多少白日依山尽黄河入海流欲穷千里目更上一层楼";
