@@ -211,7 +211,7 @@ public sealed class GukoConnectionPool
         {
             warmFailures = 0;
             // With nothing cached and nothing warming there is no socket to replace, so the
-            // refresh is skipped; the reset count lets the next Touch warm again.
+            // refresh is skipped.
             if (idle is null && !warming) return;
             generation++;
             DropIdle();

@@ -80,8 +80,7 @@ public static class GukoStub
                     {
                         case "run-task":
                             var payload = message.RootElement.GetProperty("payload");
-                            var removal = payload.TryGetProperty("parameters", out var parameters)
-                                && parameters.TryGetProperty("disfluency_removal_enabled", out var enabled) && enabled.ValueKind == JsonValueKind.True;
+                            var removal = payload.GetProperty("parameters").TryGetProperty("disfluency_removal_enabled", out var enabled) && enabled.GetBoolean();
                             task = gateway.Open(key, header.GetProperty("task_id").GetString() ?? "", maxSeconds, removal);
                             var model = payload.GetProperty("model").GetString();
                             await PlatformStub.Send(socket, new { header = new { @event = "task-started", task_id = task.TaskId, attributes = new { guko = new { request_id = task.RequestId, max_seconds = maxSeconds, model } } } });
