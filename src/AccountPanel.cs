@@ -18,7 +18,7 @@ public sealed class AccountPanel : UserControl
     private readonly StackPanel form = new();
     private readonly WrapPanel accountActions = new() { HorizontalAlignment = HorizontalAlignment.Center };
     private readonly Button login;
-    private bool refreshing;
+    private string refreshing = "";
     public AccountPanel()
     {
         var panel = new StackPanel();
@@ -103,10 +103,10 @@ public sealed class AccountPanel : UserControl
     public async Task RefreshBalanceAsync()
     {
         var token = host.Settings.PlatformToken;
-        // Only one refresh runs at a time; Loaded, the refresh button, ShowLogin and a successful
-        // login can all trigger one.
-        if (token.Length == 0 || refreshing) return;
-        refreshing = true;
+        // Only one refresh runs at a time for a token; Loaded, the refresh button, ShowLogin and a
+        // successful login can all trigger one.
+        if (token.Length == 0 || refreshing == token) return;
+        refreshing = token;
         try
         {
             using var client = Client(token);
@@ -140,7 +140,7 @@ public sealed class AccountPanel : UserControl
             // current session.
             if (token == host.Settings.PlatformToken) status.Text = "无法获取额度，请检查网络。";
         }
-        finally { refreshing = false; }
+        finally { if (refreshing == token) refreshing = ""; }
     }
     private async Task LogoutAsync()
     {

@@ -64,7 +64,7 @@ public sealed class Controller : IDisposable
             // status.
             capture?.Dispose(); capture = null;
             audio.Writer.TryComplete();
-            record.Status = "无法开始录音：" + Friendly(ex); Busy = false; Persist(); Update(record.Status); Completed?.Invoke(record); idle.TrySetResult();
+            record.Status = "无法开始录音：" + Friendly(ex); Busy = false; Recording = false; Persist(); Update(record.Status); Completed?.Invoke(record); idle.TrySetResult();
         }
     }
     private async Task RunRecognitionAsync(SessionRecord record, IRecognizer recognizer, ChannelReader<byte[]> reader, CancellationToken token)
@@ -106,6 +106,8 @@ public sealed class Controller : IDisposable
                     // been finalised.
                     cancellation.Cancel();
                     try { await recognition.WaitAsync(TimeSpan.FromSeconds(2)); } catch { }
+                    // The local replay below gets a fresh source, which CancelAsync still cancels.
+                    cancellation = new(); token = cancellation.Token;
                 }
             }
             if (cancelled) { record.Status = "已取消 · 录音和已识别文字已保留"; return; }

@@ -217,7 +217,7 @@ public static class GukoAccount
         try
         {
             using var doc = JsonDocument.Parse(body);
-            if (doc.RootElement.TryGetProperty("error", out var err))
+            if (doc.RootElement.ValueKind == JsonValueKind.Object && doc.RootElement.TryGetProperty("error", out var err))
             {
                 if (err.ValueKind == JsonValueKind.Object
                     && err.TryGetProperty("code", out var c) && c.ValueKind == JsonValueKind.String) return GukoErrors.Sanitize(c.GetString() ?? "");

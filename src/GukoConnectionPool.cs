@@ -183,8 +183,8 @@ public sealed class GukoConnectionPool
             // Touch starts nothing while a connection is cached, being built or leased. It also
             // stops at three warm failures, so background retries stay bounded until Prewarm,
             // Refresh or a target change resets the count.
-            if (targetUri is null || idle is not null || warming || slotBusy || warmFailures >= 3) return;
             lastActivity = DateTime.UtcNow;
+            if (targetUri is null || idle is not null || warming || slotBusy || warmFailures >= 3) return;
         }
         EnsureWarm();
     }
@@ -668,6 +668,7 @@ public sealed class GukoConnectionPool
             throw new GukoServiceException("CONNECT_FAILED",
                 "连接谷阔识别服务超时，请检查网络与服务地址；录音已保留。") { Stage = "TIMEOUT" };
         }
+        catch { client.Dispose(); throw; }
         Interlocked.Increment(ref connectCount);
         GukoDiagnostics.Write($"connected to {uri.Host} in {clock.ElapsedMilliseconds} ms");
         // The print is built from the configured URI, not the backup actually dialled, so a

@@ -19,6 +19,7 @@ public sealed partial class GukoRealtimeRecognizer : IRecognizer
     private readonly GukoConnectionPool connections;
     private readonly List<GukoTask> tasks = [];
     private readonly object publishGate = new();
+    private readonly object deliverGate = new();
     private Action<string> onText = _ => { };
     private readonly List<Task> recoveries = [];
     private int startRetries;
@@ -636,9 +637,9 @@ public sealed partial class GukoRealtimeRecognizer : IRecognizer
             if (text == RawText) return;
             RawText = text;
         }
-        // The callback runs outside the lock, so it cannot deadlock with receive threads that also
-        // publish.
-        onText.Invoke(text);
+        // The callback runs outside publishGate, so it cannot deadlock with receive threads that also
+        // publish. A text that a newer publish has already replaced is not delivered.
+        lock (deliverGate) if (text == RawText) onText.Invoke(text);
     }
 
     private static (string Type, JsonElement Header) Header(JsonElement root)

@@ -41,7 +41,7 @@ internal sealed class PcmStream : Stream
     /// Blocks until count bytes are copied or the queue is completed and drained, so 0 means end of
     /// audio.
     /// </summary>
-    public override int Read(byte[] buffer,int start,int count){if(count==0)return 0;int read=0;while(read<count){if(offset==current.Length){try{if(!chunks.TryTake(out current!,Timeout.Infinite))break;}catch(ObjectDisposedException){break;}offset=0;}int n=Math.Min(count-read,current.Length-offset);Array.Copy(current,offset,buffer,start+read,n);offset+=n;read+=n;}position+=read;return read;}
+    public override int Read(byte[] buffer,int start,int count){if(count==0)return 0;int read=0;while(read<count){if(offset==current.Length){try{if(!chunks.TryTake(out var next,Timeout.Infinite))break;current=next;}catch(ObjectDisposedException){break;}offset=0;}int n=Math.Min(count-read,current.Length-offset);Array.Copy(current,offset,buffer,start+read,n);offset+=n;read+=n;}position+=read;return read;}
     /// <summary>
     /// The length is unbounded because audio arrives live.
     /// </summary>

@@ -340,7 +340,7 @@ public partial class MainWindow : Window
                     .Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)
                     .Where(app => !app.Equals(name, StringComparison.OrdinalIgnoreCase)));
                 Host.Settings.ExcludedApps = ExcludedApps.Text;
-                Store.SaveSettings(Host.Settings);
+                try { Store.SaveSettings(Host.Settings); } catch { SettingsStatus.Text = "保存失败，请检查本机目录权限。"; return; }
                 SettingsStatus.Text = $"已移除 {name}";
             };
             ExcludedTags.Children.Add(remove);

@@ -39,13 +39,16 @@ public partial class OverlayWindow
             else
                 idleTimer.Stop();
         };
+        Action<double> level = value => Meter.Value = value;
         Closed += (_, _) =>
         {
             idleTimer.Stop();
             dock.Close();
+            Host.Controller.Changed -= Refresh;
+            Host.Controller.Level -= level;
         };
         Host.Controller.Changed += Refresh;
-        Host.Controller.Level += value => Meter.Value = value;
+        Host.Controller.Level += level;
     }
 
     private void ArmIdle()

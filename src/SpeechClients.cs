@@ -145,10 +145,10 @@ public sealed class AliRecognizer(string key, string endpoint, string model) : I
         var receive = ReceiveLoop(socket, started, text, linked.Token);
         // If the receive loop ends before task-started, such as on task-failed or a closed socket,
         // the wait below faults instead of running out its 10 s timeout.
-        _ = receive.ContinueWith(_ =>
+        _ = receive.ContinueWith(t =>
         {
             if (!started.Task.IsCompleted)
-                started.TrySetException(new IOException("识别服务启动失败。"));
+                started.TrySetException(t.Exception?.InnerException ?? new IOException("识别服务启动失败。"));
         }, TaskScheduler.Default);
         try
         {

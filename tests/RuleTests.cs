@@ -142,6 +142,18 @@ public sealed class RuleTests
     }
 
     [Fact]
+    public void LocalAudioStreamEnds()
+    {
+        using var stream = new PcmStream();
+        stream.Feed([1, 2, 3]);
+        stream.Complete();
+        var buffer = new byte[8];
+        Assert.Equal(3, stream.Read(buffer, 0, 8));
+        // The engine reads once more after the end of audio.
+        Assert.Equal(0, stream.Read(buffer, 0, 8));
+    }
+
+    [Fact]
     public void VolcFrames()
     {
         var payload = Encoding.UTF8.GetBytes("""{"result":{"text":"你好"}}""");
