@@ -103,8 +103,8 @@ public sealed class AccountPanel : UserControl
     public async Task RefreshBalanceAsync()
     {
         var token = host.Settings.PlatformToken;
-        // Only one refresh runs at a time for a token; Loaded, the refresh button, ShowLogin and a
-        // successful login can all trigger one.
+        // Only one refresh per token runs at a time; Loaded, the refresh button, ShowLogin and a successful
+        // login can all trigger one.
         if (token.Length == 0 || refreshing == token) return;
         refreshing = token;
         try
