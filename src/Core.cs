@@ -47,12 +47,12 @@ public sealed class Settings
     public int DefaultsRevision { get; set; }
     public bool GukoEnabled { get; set; }
     public string GukoKey { get; set; } = "";
-    public string GukoEndpoint { get; set; } = "wss://rt.guko.si/api/v1/audio/realtime";
-    public string GukoModel { get; set; } = "qwen-audio-3.1-asr-flash-message";
+    public string GukoEndpoint { get; set; } = GukoDefaults.Endpoint;
+    public string GukoModel { get; set; } = GukoDefaults.Model;
     public string GukoVocabulary { get; set; } = "";
     public bool GukoDisfluencyRemoval { get; set; }
     public bool GukoRemoveCjkSpaces { get; set; } = true;
-    public string GukoAccountEndpoint { get; set; } = "https://guko.si/api/v1/account/summary";
+    public string GukoAccountEndpoint { get; set; } = GukoDefaults.AccountSummary;
     public int GukoEndpointRevision { get; set; }
 }
 

@@ -18,7 +18,6 @@ public static class GukoDefaults
     /// 180 s × 32,000 = 5,760,000 bytes of audio at most.
     /// </summary>
     public const int MaxTaskSeconds = 180;
-    public const string DirectEndpoint = "wss://rt.guko.si/api/v1/audio/realtime";
     /// <summary>
     /// 64,000 bytes is 2 seconds of audio at BytesPerSecond.
     /// </summary>

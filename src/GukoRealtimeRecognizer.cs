@@ -113,7 +113,7 @@ public sealed partial class GukoRealtimeRecognizer : IRecognizer
     public static string ValidateModel(string? model)
     {
         // An empty model falls back to the flash-message model before the allow-list check.
-        var name = string.IsNullOrWhiteSpace(model) ? "qwen-audio-3.1-asr-flash-message" : model.Trim();
+        var name = string.IsNullOrWhiteSpace(model) ? GukoDefaults.Model : model.Trim();
         if (!GukoDefaults.IsAllowedModel(name))
             throw new InvalidOperationException("谷阔只支持 qwen-audio-3.1-asr-flash-message 和 qwen-audio-3.1-asr-flash-streaming 两个模型。");
         return name;
@@ -164,7 +164,7 @@ public sealed partial class GukoRealtimeRecognizer : IRecognizer
                 task_group = "audio",
                 task = "asr",
                 function = "recognition",
-                model = string.IsNullOrWhiteSpace(o.Model) ? "qwen-audio-3.1-asr-flash-message" : o.Model.Trim(),
+                model = string.IsNullOrWhiteSpace(o.Model) ? GukoDefaults.Model : o.Model.Trim(),
                 parameters,
                 input = new { }
             }
@@ -183,14 +183,14 @@ public sealed partial class GukoRealtimeRecognizer : IRecognizer
         try
         {
             var current = await StartTaskAsync(uri, false, token);
-            var frame = new byte[3200];
+            var frame = new byte[GukoDefaults.FrameBytes];
             var filled = 0;
             var gate = LeadingSilenceRms > 0;
             var held = new Queue<byte[]>();
             // Rounds the kept window up to whole frames and keeps at least one. With 200 ms: 200 ×
             // 32000 / 1000 = 6400 bytes, which is 2 frames of 3200.
             var keepFrames = Math.Max(1,
-                (KeepBeforeSpeechMs * 32000 / 1000 + frame.Length - 1) / frame.Length);
+                (KeepBeforeSpeechMs * GukoDefaults.BytesPerSecond / 1000 + frame.Length - 1) / frame.Length);
             async Task Dispatch(int length)
             {
                 if (gate)
@@ -210,7 +210,7 @@ public sealed partial class GukoRealtimeRecognizer : IRecognizer
                     }
                     gate = false;
                     if (TrimmedBytes > 0)
-                        GukoDiagnostics.Write($"leading silence not sent: {TrimmedBytes * 1000 / 32000} ms");
+                        GukoDiagnostics.Write($"leading silence not sent: {TrimmedBytes * 1000 / GukoDefaults.BytesPerSecond} ms");
                     while (held.TryDequeue(out var reserved))
                         current = await SendFrameAsync(current, reserved, reserved.Length, uri, token);
                 }
@@ -361,7 +361,7 @@ public sealed partial class GukoRealtimeRecognizer : IRecognizer
                 // Offsets are in bytes of 16 kHz 16-bit mono PCM, 32000 bytes per second. For
                 // example, audio_ms 179500 resends from byte 5,744,000. Without audio_ms the
                 // replay starts at MaxBytes, which holds only frames sent past the limit.
-                replay = ended.FramesAfter(ended.Billing.AudioMs is { } audioMs ? audioMs * 32000 / 1000 : ended.MaxBytes);
+                replay = ended.FramesAfter(ended.Billing.AudioMs is { } audioMs ? audioMs * GukoDefaults.BytesPerSecond / 1000 : ended.MaxBytes);
                 AddWarning("单次识别达到谷阔时长上限，已自动续接" + (replay.Count > 0 ? "并补发被截断的音频" : "") + "；请核对衔接处。");
             }
             next = await StartTaskAsync(uri, false, token);
@@ -406,7 +406,7 @@ public sealed partial class GukoRealtimeRecognizer : IRecognizer
             {
                 // The gateway drained: every frame reached the engine and is
                 // timestamped up to `confirmed`. Resend only what it lacks.
-                replay = ended.FramesAfter(confirmed * 32000 / 1000);
+                replay = ended.FramesAfter(confirmed * GukoDefaults.BytesPerSecond / 1000);
                 // The gateway has accounted for the tail, so a locally dropped tail would
                 // duplicate text the lookup already applied.
                 ended.DroppedTail = "";
@@ -688,7 +688,7 @@ public sealed partial class GukoRealtimeRecognizer : IRecognizer
             TaskId = taskId;
             Transcript = new();
             Billing = new();
-            MaxSeconds = 180;
+            MaxSeconds = GukoDefaults.MaxTaskSeconds;
         }
 
         public Task Started => started.Task;
@@ -709,7 +709,7 @@ public sealed partial class GukoRealtimeRecognizer : IRecognizer
         public GukoBilling Billing { get; }
         public long SentBytes { get; private set; }
         public int MaxSeconds { get; private set; }
-        public long MaxBytes => MaxSeconds * 32000L;
+        public long MaxBytes => MaxSeconds * (long)GukoDefaults.BytesPerSecond;
         public Task Completion => done.Task;
 
         public async Task BeginAsync(TimeSpan timeout, CancellationToken token)
@@ -802,7 +802,7 @@ public sealed partial class GukoRealtimeRecognizer : IRecognizer
                                     // end_time is in milliseconds. Bytes are ms × 32. For example,
                                     // 1500 ms gives 48000. Max keeps the mark from moving
                                     // backwards if sentences arrive out of order.
-                                    ConfirmedBytes = Math.Max(ConfirmedBytes, endMs * 32000 / 1000);
+                                    ConfirmedBytes = Math.Max(ConfirmedBytes, endMs * GukoDefaults.BytesPerSecond / 1000);
                                 }
                             }
                             if (!Transcript.Apply(sentence)) break;
@@ -859,11 +859,11 @@ public sealed partial class GukoRealtimeRecognizer : IRecognizer
             var byteLength = SentBytes + length;
             // The frame being sent must still fit: the service rejects the
             // request (and the task fails) if it would cross maxSeconds.
-            if (byteLength > MaxBytes - 3200) return true;
+            if (byteLength > MaxBytes - GukoDefaults.FrameBytes) return true;
             // The quiet-rollover window is capped at half the task length, so a short max_seconds
             // still leaves room. With the defaults (180 s, 8 s), MaxBytes is 5,760,000 and a quiet
             // frame triggers rollover past 5,504,000 bytes.
-            var window = (long)(Math.Min(windowSeconds, MaxSeconds / 2.0) * 32000);
+            var window = (long)(Math.Min(windowSeconds, MaxSeconds / 2.0) * GukoDefaults.BytesPerSecond);
             return byteLength > MaxBytes - window && Rms(frame, length) < quietRms;
         }
 

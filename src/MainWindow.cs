@@ -89,7 +89,7 @@ public partial class MainWindow : Window
         GukoDisfluency.IsChecked = settings.GukoDisfluencyRemoval;
         GukoTrimSpaces.IsChecked = settings.GukoRemoveCjkSpaces;
         // Any other stored model name shows as the first item.
-        GukoModel.SelectedIndex = settings.GukoModel == "qwen-audio-3.1-asr-flash-streaming" ? 1 : 0;
+        GukoModel.SelectedIndex = settings.GukoModel == GukoDefaults.StreamingModel ? 1 : 0;
         // Setting IsChecked to false at load raises no Unchecked event, so the field visibility is
         // synced explicitly here.
         GukoChanged(this, new());
@@ -142,8 +142,8 @@ public partial class MainWindow : Window
         ExcludedApps = ExcludedApps.Text.Trim(),
         GukoEnabled = GukoEnabled.IsChecked == true,
         GukoKey = GukoKey.Password.Trim(),
-        GukoEndpoint = GukoEndpoint.Text.Trim().Length > 0 ? GukoEndpoint.Text.Trim() : "wss://rt.guko.si/api/v1/audio/realtime",
-        GukoModel = (GukoModel.SelectedItem as WpfItem)?.Tag?.ToString() ?? "qwen-audio-3.1-asr-flash-message",
+        GukoEndpoint = GukoEndpoint.Text.Trim().Length > 0 ? GukoEndpoint.Text.Trim() : GukoDefaults.Endpoint,
+        GukoModel = (GukoModel.SelectedItem as WpfItem)?.Tag?.ToString() ?? GukoDefaults.Model,
         GukoVocabulary = GukoVocabulary.Text.Trim(),
         GukoDisfluencyRemoval = GukoDisfluency.IsChecked == true,
         GukoRemoveCjkSpaces = GukoTrimSpaces.IsChecked == true,

@@ -11,7 +11,7 @@ namespace WelneZo;
 public static class Recognizers
 {
     public static IRecognizer Create(Settings s) => s.GukoEnabled
-        ? new GukoRealtimeRecognizer(GukoOptions.From(s)) { PreStartBufferBytes = 64000 }
+        ? new GukoRealtimeRecognizer(GukoOptions.From(s)) { PreStartBufferBytes = GukoDefaults.AppPreStartBufferBytes }
         : s.Provider switch
         {
             "platform" => new PlatformRecognizer(s),
