@@ -88,11 +88,6 @@ public static class GukoAccount
     /// <summary>任务查询响应 → 可落账的部分。对象形（contract.md §2.6），非 JSON 抛 <see cref="JsonException"/>。</summary>
     public static GukoTaskLookup ParseLookup(string body)
     {
-        // This local copy shadows the class-level Num. Both read only JSON numbers, so a numeric
-        // string comes back as null.
-        static double? Num(JsonElement o, string n)
-            => o.TryGetProperty(n, out var e) && e.ValueKind == JsonValueKind.Number ? e.GetDouble() : null;
-
         using var doc = JsonDocument.Parse(body);
         var root = doc.RootElement;
 
@@ -107,7 +102,7 @@ public static class GukoAccount
                 if (s.ValueKind != JsonValueKind.Object
                     || !s.TryGetProperty("sentence_id", out var idEl)
                     || idEl.ValueKind != JsonValueKind.Number) continue;
-                var text = Wire(s, "text") ?? "";
+                var text = Str(s, "text") ?? "";
                 // 服务器给的排空截断标记：只在收尾正文里删剔掉的那一段尾巴。
                 if (s.TryGetProperty("drained_tail", out var tail) && tail.ValueKind == JsonValueKind.True)
                 {
@@ -129,17 +124,17 @@ public static class GukoAccount
         // Missing or wrongly typed fields become null. The long and decimal casts truncate any
         // fractional part, so 1500.9 becomes 1500.
         return new GukoTaskLookup(
-            Status: Wire(root, "status"),
+            Status: Str(root, "status"),
             Draining: root.TryGetProperty("draining", out var d) && d.ValueKind == JsonValueKind.True,
-            Drained: Wire(root, "drained"),
-            Outcome: Wire(root, "outcome"),
+            Drained: Str(root, "drained"),
+            Outcome: Str(root, "outcome"),
             AudioMs: Num(root, "audio_ms") is { } am ? (long)am : null,
             BilledSeconds: Num(root, "billed_seconds"),
             ChargedMicros: Num(root, "charged_micros") is { } cm ? (long)cm : null,
             ChargedUsd: Num(root, "charged_usd") is { } cu ? (decimal)cu : null,
             Sentences: sentences,
             // 收尾/终态任务的唯一文本来源（新服务器）：已定稿句全是心跳、整单失败等。
-            PartialText: (Wire(root, "partial_text") ?? "").TrimEnd(),
+            PartialText: (Str(root, "partial_text") ?? "").TrimEnd(),
             DrainedTails: tails);
     }
 
@@ -230,7 +225,7 @@ public static class GukoAccount
         return "";
     }
 
-    internal static string? Wire(JsonElement o, string n)
+    internal static string? Str(JsonElement o, string n)
         => o.TryGetProperty(n, out var e) && e.ValueKind == JsonValueKind.String ? e.GetString() : null;
 
     internal static double? Num(JsonElement o, string n)

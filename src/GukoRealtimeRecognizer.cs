@@ -864,7 +864,7 @@ public sealed partial class GukoRealtimeRecognizer : IRecognizer
             // still leaves room. With the defaults (180 s, 8 s), MaxBytes is 5,760,000 and a quiet
             // frame triggers rollover past 5,504,000 bytes.
             var window = (long)(Math.Min(windowSeconds, MaxSeconds / 2.0) * GukoDefaults.BytesPerSecond);
-            return byteLength > MaxBytes - window && Rms(frame, length) < quietRms;
+            return byteLength > MaxBytes - window && GukoText.Rms(frame, length) < quietRms;
         }
 
         /// <summary>Tears the socket down without a close frame.</summary>
@@ -989,21 +989,6 @@ public sealed partial class GukoRealtimeRecognizer : IRecognizer
             // Describe.
             var raw = header.TryGetProperty("error_code", out var err) && err.ValueKind == JsonValueKind.String ? err.GetString() ?? "" : "";
             return new GukoServiceException(GukoErrors.Sanitize(raw.ToUpperInvariant()), GukoErrors.Describe(raw));
-        }
-
-        private static double Rms(byte[] pcm, int length)
-        {
-            double sum = 0;
-            var samples = 0;
-            // Samples are 16-bit little-endian. A trailing odd byte is ignored, and an empty frame
-            // has RMS 0.
-            for (var i = 0; i + 1 < length; i += 2)
-            {
-                var v = (short)(pcm[i] | pcm[i + 1] << 8);
-                sum += (double)v * v;
-                samples++;
-            }
-            return samples == 0 ? 0 : Math.Sqrt(sum / samples);
         }
     }
 }
