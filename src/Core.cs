@@ -274,8 +274,8 @@ public sealed class InputTarget
                 if (current.ControlType != ControlType.Edit && current.ControlType != ControlType.Document) continue;
                 // A field counts as read-only if either its ValuePattern or its TextPattern says
                 // so.
-                if (element.TryGetCurrentPattern(ValuePattern.Pattern, out var valueValue) && ((ValuePattern)valueValue).Current.IsReadOnly) continue;
-                if (element.TryGetCurrentPattern(TextPattern.Pattern, out var textValue) && ((TextPattern)textValue).DocumentRange.GetAttributeValue(TextPattern.IsReadOnlyAttribute) is true) continue;
+                if (element.TryGetCurrentPattern(ValuePattern.Pattern, out var valuePattern) && ((ValuePattern)valuePattern).Current.IsReadOnly) continue;
+                if (element.TryGetCurrentPattern(TextPattern.Pattern, out var textPattern) && ((TextPattern)textPattern).DocumentRange.GetAttributeValue(TextPattern.IsReadOnlyAttribute) is true) continue;
                 return new() { Window = hwnd, Element = element, Identity = element.GetRuntimeId(), App = app };
             }
         }

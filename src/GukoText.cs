@@ -161,7 +161,7 @@ public static class GukoText
         @"(?<=[A-Za-z0-9])[ \t\u00A0\u3000]+(?=(?:" + Cjk + @"))",
         RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
-    private static readonly Regex Cjkx = new(Cjk, RegexOptions.Compiled | RegexOptions.CultureInvariant);
+    private static readonly Regex CjkChar = new(Cjk, RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     // 以单个空格隔开的单字母连跑，如「C J K」。
     private static readonly Regex LetterRun = new(
@@ -210,7 +210,7 @@ public static class GukoText
     /// <summary>字符是否属于中日韩字符及全角符号区段。</summary>
     internal static bool IsCjk(char? c)
     {
-        return c.HasValue && Cjkx.IsMatch(c.Value.ToString());
+        return c.HasValue && CjkChar.IsMatch(c.Value.ToString());
     }
 
     internal static bool IsBoundary(char? c)

@@ -192,12 +192,12 @@ public static class LegacyInstall
       {
         // The old Start menu folder shortcut goes when it points into the
         // legacy root, and its folder with it once empty.
-        string qshortcut = Path.Combine(programs, "轻语", ShortcutName);
-        if (File.Exists(qshortcut) && IsUnder(TargetOf(shell, qshortcut), root))
+        string folderShortcut = Path.Combine(programs, "轻语", ShortcutName);
+        if (File.Exists(folderShortcut) && IsUnder(TargetOf(shell, folderShortcut), root))
         {
-          File.Delete(qshortcut);
+          File.Delete(folderShortcut);
           removed++;
-          string dir = Path.GetDirectoryName(qshortcut)!;
+          string dir = Path.GetDirectoryName(folderShortcut)!;
           // The folder is removed only when deleting the shortcut left it empty.
           if (!Directory.EnumerateFileSystemEntries(dir).Any())
             Directory.Delete(dir);
