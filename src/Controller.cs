@@ -79,7 +79,7 @@ public sealed class Controller : IDisposable
             if(recognizer is GukoRealtimeRecognizer guko&&guko.Warning.Length>0)await dispatcher.InvokeAsync(()=>{if(Current==record)recognitionNotice=guko.Warning;});
         }
         catch (OperationCanceledException) { if (Current == record && !cancelled && recognitionError == null) recognitionError = "识别超时，已保留已有文字"; }
-        catch (Exception ex) { var captured=ex; await dispatcher.InvokeAsync(()=>{if(Current!=record)return;recognitionError=Friendly(captured); if(Recording) Update("识别暂不可用 · 仍在保存录音，松开后恢复"); });  }
+        catch (Exception ex) { await dispatcher.InvokeAsync(()=>{if(Current!=record)return;recognitionError=Friendly(ex); if(Recording) Update("识别暂不可用 · 仍在保存录音，松开后恢复"); });  }
     }
     public async Task StopAsync()
     {

@@ -175,7 +175,7 @@ public static class Native
             var tray = FindWindow("Shell_TrayWnd", null);
             // GetDpiForWindow returns 0 for a missing taskbar. The system DPI is used then, and
             // the fixed small-icon size is used if neither API exists.
-            var dpi = (uint)(tray != 0 ? GetDpiForWindow(tray) : 0);
+            var dpi = tray != 0 ? GetDpiForWindow(tray) : 0;
             if (dpi == 0) dpi = GetDpiForSystem();
             if (dpi > 0)
             {

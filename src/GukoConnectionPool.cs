@@ -634,7 +634,6 @@ public sealed class GukoConnectionPool
     private async Task<GukoConnection> ConnectOnceAsync(Uri target, Uri configured, string key,
         TimeSpan timeout, CancellationToken token)
     {
-        var uri = target;
         var clock = Stopwatch.StartNew();
         var client = new ClientWebSocket();
         client.Options.SetRequestHeader("Authorization", "Bearer " + key);
@@ -647,7 +646,7 @@ public sealed class GukoConnectionPool
         connect.CancelAfter(timeout);
         try
         {
-            await client.ConnectAsync(uri, connect.Token);
+            await client.ConnectAsync(target, connect.Token);
         }
         catch (WebSocketException ex)
         {
@@ -670,11 +669,11 @@ public sealed class GukoConnectionPool
         }
         catch { client.Dispose(); throw; }
         Interlocked.Increment(ref connectCount);
-        GukoDiagnostics.Write($"connected to {uri.Host} in {clock.ElapsedMilliseconds} ms");
+        GukoDiagnostics.Write($"connected to {target.Host} in {clock.ElapsedMilliseconds} ms");
         // The print is built from the configured URI, not the backup actually dialled, so a
         // connection made through the backup still matches the target and can be cached.
         return new GukoConnection(client, Fingerprint(configured, key),
-            clock.Elapsed.TotalMilliseconds, uri);
+            clock.Elapsed.TotalMilliseconds, target);
     }
 
     /// <summary>

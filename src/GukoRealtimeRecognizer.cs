@@ -543,7 +543,6 @@ public sealed partial class GukoRealtimeRecognizer : IRecognizer
                     return;
                 }
                 await Task.Delay(LookupRetryDelay, token);
-                found = null;
             }
         }
         catch (OperationCanceledException) { return; }
@@ -978,7 +977,7 @@ public sealed partial class GukoRealtimeRecognizer : IRecognizer
         {
             // Close status 1012 (service restart) means the engine tore the
             // session down; any other close is treated as a network drop.
-            return lease.Socket.CloseStatus is WebSocketCloseStatus restart && restart == (WebSocketCloseStatus)1012
+            return lease.Socket.CloseStatus == (WebSocketCloseStatus)1012
                 ? new GukoServiceException("SERVICE_RESTARTING", GukoErrors.Describe("SERVICE_RESTARTING"))
                 : new GukoServiceException("CONNECTION_LOST", GukoErrors.Describe("CONNECTION_LOST"));
         }

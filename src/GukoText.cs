@@ -231,8 +231,8 @@ public static class GukoText
         }
         return LetterRun.Replace(text, m =>
         {
-            char? before = m.Index > 0 ? text[m.Index - 1] : (char?)null;
-            char? after = m.Index + m.Length < text.Length ? text[m.Index + m.Length] : (char?)null;
+            char? before = m.Index > 0 ? text[m.Index - 1] : null;
+            char? after = m.Index + m.Length < text.Length ? text[m.Index + m.Length] : null;
             if (!IsBoundary(before) || !IsBoundary(after) || (!IsCjk(before) && !IsCjk(after)))
             {
                 return m.Value;

@@ -247,12 +247,11 @@ public partial class MainWindow : Window
         try
         {
             // 保存新对象，确认写入成功后再切换运行时设置。
-            var committed = updated;
             // The file is written before Host.Settings is replaced, so a failed write leaves the
             // running settings unchanged.
-            Store.SaveSettings(committed);
-            Host.Settings = committed;
-            GukoWarmup.Apply(committed);
+            Store.SaveSettings(updated);
+            Host.Settings = updated;
+            GukoWarmup.Apply(updated);
             SettingsStatus.Text = "已保存，下一次听写生效。";
             RefreshStatus();
         }
