@@ -85,7 +85,7 @@ public static class GukoAccount
         return ParseLookup(body);
     }
 
-    /// <summary>任务查询响应 → 可落账的部分。对象形（contract.md §2.6），非 JSON 抛 <see cref="JsonException"/>。</summary>
+    /// <summary>任务查询响应 → 可落账的部分。对象形，非 JSON 抛 <see cref="JsonException"/>。</summary>
     public static GukoTaskLookup ParseLookup(string body)
     {
         using var doc = JsonDocument.Parse(body);

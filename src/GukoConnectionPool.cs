@@ -50,7 +50,7 @@ public sealed class GukoConnection : IDisposable
         && !inbox.Reader.Completion.IsCompleted
         && inbox.Reader.Count == 0;
 
-    /// <summary>Wait for the next payload/result; use only after WAIT.</summary>
+    /// <summary>Wait for the next payload/result without reading it.</summary>
     public ValueTask<bool> WaitAsync(CancellationToken token)
         => inbox.Reader.WaitToReadAsync(token);
 

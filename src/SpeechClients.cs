@@ -250,8 +250,8 @@ public static class VolcProtocol
     {
         if (packet.Length < 8 || packet[0] >> 4 != 1)
             throw new InvalidDataException("无法解析语音识别响应。");
-        // The low nibble of byte 0 counts 4-byte header words, so 0x11 gives an 8... rather a
-        // 4-byte base header; anything under 4 is rejected below.
+        // The low nibble of byte 0 counts 4-byte header words, so 0x11 gives a 4-byte base header;
+        // anything under 4 is rejected below.
         var offset = (packet[0] & 0x0f) * 4;
         void Require(int count)
         {
