@@ -19,8 +19,9 @@ public sealed class PoolTests(StubFixture stubs) : IClassFixture<StubFixture>
         await Task.Delay(5500);
         stubs.App.Services.GetRequiredService<GukoGateway>().Credit("tfk_outage", 10_000);
         pool.Refresh("network changed");
-        pool.Touch();
-        for (var i = 0; i < 50 && !pool.HasWarmConnection; i++) await Task.Delay(100);
+        // Touching on each wait covers a third attempt still under way at the refresh, whose
+        // result the refresh discards.
+        for (var i = 0; i < 50 && !pool.HasWarmConnection; i++) { pool.Touch(); await Task.Delay(100); }
         Assert.True(pool.HasWarmConnection);
         pool.Stop();
     }
